@@ -38,8 +38,7 @@ static class Program
                 "  apply  --base <url> --dir <安装目录> [--restart <exe>] [--wait-pid <pid>] [--force]\r\n" +
                 "  repair --base <url> --dir <安装目录>\r\n\r\n" +
                 "退出码：0 成功/已最新，1 失败");
-            // Help output also exits with 1, the same code as a failure.
-            return 1;
+            return 0;
         }
 
         var cmd = args[0].ToLowerInvariant();
