@@ -28,7 +28,7 @@ public static class StudioAccount
         // An identity without a token is never persisted, so any previously stored login is left
         // untouched.
         if (string.IsNullOrEmpty(identity.Token)) return;
-        AccountStore.Save(identity.Id, identity.Nickname, identity.Token);
+        AccountStore.Save(identity.Uid, identity.Nickname, identity.Token);
     }
 
     public static void Clear() => AccountStore.Clear();
@@ -81,3 +81,9 @@ public sealed record StudioConfig(string BaseUrl, string Key)
 
 /// <summary>客户端组装阶段。</summary>
 public enum AssembleStep { Resolving, VersionJson, ClientJar, Libraries, Mods, PackDownload, PackInstall, Done }
+
+/// <summary>登录身份：Id 是 UID 的十进制文本。</summary>
+public sealed record UserIdentity(string Id, string Nickname, string Token, long Uid);
+
+/// <summary>房间附带的客户端整合包信息。</summary>
+public sealed record ClientPackInfo;

@@ -43,6 +43,7 @@ public sealed record MultiplayerConfig(
 
             string? ws = root.TryGetProperty("ws", out var wp) ? wp.GetString() : null;
             string? relay = root.TryGetProperty("relay", out var rp) ? rp.GetString() : null;
+            string? cert = root.TryGetProperty("certSha256", out var cp) ? cp.GetString() : null;
             // A non-numeric relayPort falls back to 7000. A number outside Int32 throws, so
             // Default is returned.
             int rport = root.TryGetProperty("relayPort", out var rop) && rop.ValueKind == JsonValueKind.Number
@@ -51,12 +52,12 @@ public sealed record MultiplayerConfig(
             if (!Uri.TryCreate(wsUrl, UriKind.Absolute, out var wsUri) || wsUri.Scheme != "wss")
                 return Default;
 
-            // The fingerprint is never read from the file, so any configured server must present
-            // the built-in pinned certificate.
+            // The file's certSha256 pins the configured server's certificate; without it the
+            // built-in fingerprint stays.
             return new MultiplayerConfig(
                 BaseUrl: url.TrimEnd('/'),
                 WsUrl: wsUrl,
-                CertSha256: Default.CertSha256,
+                CertSha256: string.IsNullOrWhiteSpace(cert) ? Default.CertSha256 : cert,
                 ServerHost: string.IsNullOrWhiteSpace(relay) ? bu.Host : relay,
                 RelayPort: rport);
         }

@@ -626,7 +626,7 @@ public sealed class MultiplayerSession : IAsyncDisposable
             throw;
         }
         await StoreLinkAsync(host.Uid, outcome).ConfigureAwait(false);
-        Say(outcome.Route == LinkRoute.Direct
+        Say(outcome.Route == RouteKind.Direct
             ? "直连成功：" + outcome.LocalAddress
             : "中继已连通：" + outcome.LocalAddress);
         return outcome;

@@ -24,6 +24,7 @@ public sealed class KcpRunner : IAsyncDisposable
     /// pair of pumps ever runs.
     /// </summary>
     private int _started;
+    private int _ended;
 
     public string LocalAddress { get; private set; } = "";
     public event Action? Ended;
@@ -120,7 +121,7 @@ public sealed class KcpRunner : IAsyncDisposable
             }
         }
         catch (Exception ex) { Log.Write("KCP 加入端会话结束：" + ex.Message); }
-        finally { try { _life.Cancel(); } catch { } }
+        finally { EndSession(); }
     }
 
     public void ConnectUpstream(string host, int port)
@@ -149,7 +150,17 @@ public sealed class KcpRunner : IAsyncDisposable
         finally
         {
             client?.Dispose();
-            try { _life.Cancel(); } catch { }
+            EndSession();
+        }
+    }
+
+    /// <summary>桥接会话结束：停掉另一方向与接入循环，并且只触发一次 Ended。</summary>
+    private void EndSession()
+    {
+        try { _life.Cancel(); } catch { }
+        if (Interlocked.Exchange(ref _ended, 1) == 0)
+        {
+            try { Ended?.Invoke(); } catch (Exception ex) { Log.Write("KCP 结束事件处理异常：" + ex.Message); }
         }
     }
 

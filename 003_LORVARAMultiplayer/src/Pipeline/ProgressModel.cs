@@ -17,9 +17,9 @@ public sealed class ProgressModel
         int v;
         lock (_gate)
         {
-            // Equal or lower reports are dropped, so progress never moves back and Changed fires
-            // only on a rise.
-            if (percent <= _value) return;
+            // Lower reports are dropped, so progress never moves back; a report at the same value
+            // still fires Changed with its new text.
+            if (percent < _value) return;
             _value = Math.Min(100, percent);
             v = _value;
         }

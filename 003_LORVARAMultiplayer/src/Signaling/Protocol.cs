@@ -14,3 +14,7 @@ public sealed record Candidate(long Uid, string Kind, string Addr);
 public sealed record RelayGrant(string? RoomId, long PeerUid, string Host, int Port, string Ticket, string? HostTicket);
 /// <summary>中继的主机信息：地址、端口和票据。</summary>
 public sealed record RelayHostInfo(string? RoomId, long PeerUid, string Host, int Port, string? Ticket);
+/// <summary>房间成员：uid、昵称、角色（host/guest）与本对的票据。</summary>
+public sealed record JoinPeer(long Uid, string Nickname, string Role, string Ticket);
+/// <summary>开房应答：房间 id 与邀请码。</summary>
+public sealed record RoomCreated(string RoomId, string Code);

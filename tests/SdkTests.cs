@@ -1,0 +1,385 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using LORVARA.MCStudio;
+using LORVARA.Multiplayer.Account;
+using LORVARA.Multiplayer.Core;
+using LORVARA.Multiplayer.Integration;
+using LORVARA.Multiplayer.P2P;
+using LORVARA.Multiplayer.Pipeline;
+using LORVARA.Multiplayer.Platform;
+using Xunit;
+
+namespace LORVARA.Tests;
+
+/// <summary>不需要服务端的部分：规则、编解码、本机文件、回环上的打洞与 KCP 桥接。</summary>
+public class SdkTests
+{
+    static readonly string McStudio = Path.Combine(AppContext.BaseDirectory, "mcstudio");
+
+    [Fact]
+    public void Password_policy_rules_and_strength()
+    {
+        Assert.Equal("两次输入的密码不一致", PasswordPolicy.Validate("Abcdefgh12", "Abcdefgh13"));
+        Assert.Equal("密码长度需为 10-64 位", PasswordPolicy.Validate("Abc12!", "Abc12!"));
+        Assert.Equal("密码长度需为 10-64 位", PasswordPolicy.Validate(new string('a', 62) + "A1!", new string('a', 62) + "A1!"));
+        Assert.Equal("密码需包含大写、小写、数字、符号中的至少 3 类", PasswordPolicy.Validate("abcdefghij12", "abcdefghij12"));
+        Assert.Equal("密码过于常见，请更换", PasswordPolicy.Validate("Password12", "Password12"));
+        Assert.Null(PasswordPolicy.Validate("Lorvara-2026", "Lorvara-2026"));
+        Assert.Null(PasswordPolicy.Validate("lorvara 2026", "lorvara 2026"));
+        Assert.Equal(0, PasswordPolicy.Strength(""));
+        Assert.Equal(1, PasswordPolicy.Strength("abc"));
+        Assert.Equal(3, PasswordPolicy.Strength("abcdefghijk1"));
+        Assert.Equal(4, PasswordPolicy.Strength("abcdefghijK1!"));
+    }
+
+    [Fact]
+    public void Punch_packets_and_keys()
+    {
+        var room = KeySchedule.RoomHash("room-1");
+        var key = KeySchedule.PunchKey("ticket-a");
+        var nonce = RandomNumberGenerator.GetBytes(8);
+        var probe = PacketCodec.BuildPunch(room, PacketCodec.PunchTypeProbe, nonce, key);
+        Assert.Equal(PacketCodec.PunchSize, probe.Length);
+        Assert.Equal(1, PacketCodec.VerifyPunch(probe, room, key));
+        Assert.Equal(2, PacketCodec.VerifyPunch(PacketCodec.BuildPunch(room, 2, nonce, key), room, key));
+        for (var i = 0; i < probe.Length; i++)
+        {
+            var tampered = (byte[])probe.Clone();
+            tampered[i] ^= 1;
+            Assert.Equal(0, PacketCodec.VerifyPunch(tampered, room, key));
+        }
+        Assert.Equal(0, PacketCodec.VerifyPunch(probe, KeySchedule.RoomHash("room-2"), key));
+        Assert.Equal(0, PacketCodec.VerifyPunch(probe, room, KeySchedule.PunchKey("ticket-b")));
+        Assert.Equal(0, PacketCodec.VerifyPunch(probe.AsSpan(0, 34), room, key));
+
+        Assert.Equal(KeySchedule.KcpConv("ticket-a"), KeySchedule.KcpConv("ticket-a"));
+        Assert.NotEqual(KeySchedule.KcpConv("ticket-a"), KeySchedule.KcpConv("ticket-b"));
+        Assert.NotEqual(key, KeySchedule.Derive("ticket-a", "kcp-conv", 32));
+        Assert.Equal(new byte[] { 0x0A, 0xFF }, KeySchedule.HeartbeatKey("0A-FF"));
+
+        var aead = RandomNumberGenerator.GetBytes(32);
+        var iv = RandomNumberGenerator.GetBytes(12);
+        var sealedData = KeySchedule.Seal(aead, iv, "hello"u8);
+        Assert.Equal("hello"u8.ToArray(), KeySchedule.Open(aead, iv, sealedData));
+        sealedData[0] ^= 1;
+        Assert.ThrowsAny<CryptographicException>(() => KeySchedule.Open(aead, iv, sealedData));
+        Assert.ThrowsAny<CryptographicException>(() => KeySchedule.Open(aead, iv, new byte[15]));
+
+        Assert.Equal(PacketCodec.HeartbeatSize, PacketCodec.BuildHeartbeat(1, 42, room, key).Length);
+        Assert.True(PacketCodec.IsHeartbeatAck("PA"u8));
+        Assert.False(PacketCodec.IsHeartbeatAck("PAX"u8));
+    }
+
+    static byte[] StunAnswer(byte[] tid, IPEndPoint mapped)
+    {
+        var v6 = mapped.AddressFamily == AddressFamily.InterNetworkV6;
+        var attr = new byte[4 + (v6 ? 20 : 8)];
+        BinaryPrimitives.WriteUInt16BigEndian(attr, 0x0020);
+        BinaryPrimitives.WriteUInt16BigEndian(attr.AsSpan(2), (ushort)(attr.Length - 4));
+        attr[5] = (byte)(v6 ? 2 : 1);
+        BinaryPrimitives.WriteUInt16BigEndian(attr.AsSpan(6), (ushort)(mapped.Port ^ 0x2112));
+        var mask = new byte[] { 0x21, 0x12, 0xA4, 0x42 }.Concat(tid).ToArray();
+        var addr = mapped.Address.GetAddressBytes();
+        for (var i = 0; i < addr.Length; i++) attr[8 + i] = (byte)(addr[i] ^ mask[i]);
+        var msg = new byte[20 + attr.Length];
+        BinaryPrimitives.WriteUInt16BigEndian(msg, 0x0101);
+        BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), (ushort)attr.Length);
+        BinaryPrimitives.WriteUInt32BigEndian(msg.AsSpan(4), 0x2112A442);
+        tid.CopyTo(msg, 8);
+        attr.CopyTo(msg, 20);
+        return msg;
+    }
+
+    [Fact]
+    public void Stun_answers_and_endpoints()
+    {
+        var tid = RandomNumberGenerator.GetBytes(12);
+        var v4 = new IPEndPoint(IPAddress.Parse("198.51.100.7"), 40000);
+        Assert.True(StunClient.TryParse(StunAnswer(tid, v4), tid, out var o4));
+        Assert.Equal(v4, o4!.Mapped);
+        Assert.Equal(v4, o4.Origin);
+        var v6 = new IPEndPoint(IPAddress.Parse("2001:db8::1234"), 50000);
+        Assert.True(StunClient.TryParse(StunAnswer(tid, v6), tid, out var o6));
+        Assert.Equal(v6, o6!.Mapped);
+        Assert.False(StunClient.TryParse(StunAnswer(tid, v4), RandomNumberGenerator.GetBytes(12), out _));
+        Assert.False(StunClient.TryParse(StunAnswer(tid, v4).AsSpan(0, 24), tid, out _));
+        var request = StunClient.BuildRequest(tid, true, true);
+        Assert.Equal(0x06, request[27] | request[26]);
+
+        Assert.True(Endpoint.TryParse(" 10.0.0.1:25565 ", out var e4));
+        Assert.Equal("10.0.0.1:25565", e4.ToString());
+        Assert.True(Endpoint.TryParse("[::1]:25565", out var e6));
+        Assert.Equal("[::1]:25565", e6.ToString());
+        foreach (var bad in new[] { null, "", "10.0.0.1", "10.0.0.1:0", "10.0.0.1:65536", "host:80", ":80" })
+            Assert.False(Endpoint.TryParse(bad, out _), bad);
+    }
+
+    [Fact]
+    public void Nat_cache_round_trip_and_expiry()
+    {
+        try
+        {
+            var profile = new NatProfile(NatType.PortRestricted, new IPEndPoint(IPAddress.Parse("198.51.100.7"), 40000), true, false, false);
+            NatCache.Save("sig-a", profile);
+            Assert.Equal(profile, NatCache.Load("sig-a"));
+            Assert.Null(NatCache.Load("sig-b"));
+            var old = DateTimeOffset.UtcNow.AddHours(-25).ToUnixTimeSeconds();
+            File.WriteAllText(Path.Combine(McStudio, "nat-cache.json"),
+                $"{{\"sig\":\"sig-a\",\"at\":{old},\"type\":\"FullCone\",\"public\":\"\",\"eim\":true,\"eif\":true,\"upnp\":false}}");
+            Assert.Null(NatCache.Load("sig-a"));
+        }
+        finally { NatCache.Invalidate(); }
+    }
+
+    [Fact]
+    public void Config_file_overrides_default()
+    {
+        var path = Path.Combine(McStudio, "multiplayer.json");
+        var saved = File.Exists(path) ? File.ReadAllText(path) : null;
+        try
+        {
+            Directory.CreateDirectory(McStudio);
+            File.Delete(path);
+            Assert.Same(MultiplayerConfig.Default, MultiplayerConfig.Load());
+
+            File.WriteAllText(path, "{\"url\":\"https://127.0.0.1:9443/\",\"relay\":\"127.0.0.1\",\"relayPort\":9444,\"certSha256\":\"ab:cd\"}");
+            var c = MultiplayerConfig.Load();
+            Assert.Equal(new MultiplayerConfig("https://127.0.0.1:9443", "wss://127.0.0.1:9443/ws", "ab:cd", "127.0.0.1", 9444), c);
+            Assert.Equal("wss://127.0.0.1:9443/ws/notify", c.NotifyUrl);
+            Assert.Equal("127.0.0.1:9444", c.RelayAddress);
+
+            File.WriteAllText(path, "{\"url\":\"https://127.0.0.1:9443\"}");
+            Assert.Equal(MultiplayerConfig.Default.CertSha256, MultiplayerConfig.Load().CertSha256);
+            File.WriteAllText(path, "{\"url\":\"http://127.0.0.1:9443\",\"certSha256\":\"ab\"}");
+            Assert.Same(MultiplayerConfig.Default, MultiplayerConfig.Load());
+        }
+        finally
+        {
+            if (saved != null) File.WriteAllText(path, saved); else File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void Progress_never_moves_back_but_shows_same_level_texts()
+    {
+        var seen = new List<(int, string)>();
+        var p = new ProgressModel();
+        p.Changed += (v, t) => seen.Add((v, t));
+        p.Report(10, "已加入房间");
+        p.Report(10, "已进入房间，准备网络探测…");
+        p.Report(5, "正在加入房间…");
+        p.Punch(2500, 5000, "打洞");
+        p.Fail("失败");
+        p.Done("完成");
+        Assert.Equal([(10, "已加入房间"), (10, "已进入房间，准备网络探测…"), (62, "打洞"), (62, "失败"), (100, "完成")], seen);
+    }
+
+    [Fact]
+    public void Certificate_pinning()
+    {
+        using var cert = SelfSigned();
+        using var other = SelfSigned();
+        var hex = cert.GetCertHashString(HashAlgorithmName.SHA256);
+        var pin = new CertPinning(string.Join(':', hex.Chunk(2).Select(c => new string(c))).ToLowerInvariant());
+        Assert.True(pin.Validate(cert));
+        Assert.True(pin.ValidateSsl(cert, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
+        Assert.False(pin.Validate(other));
+        Assert.False(pin.Validate(null));
+        Assert.ThrowsAny<FormatException>(() => new CertPinning("abc"));
+    }
+
+    internal static X509Certificate2 SelfSigned()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        return new CertificateRequest("CN=test", key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+    }
+
+    [Fact]
+    public void Account_is_stored_protected_and_cleared()
+    {
+        try
+        {
+            AccountStore.Save(2000000001, "小明", "tok-secret");
+            Assert.Equal((2000000001L, "小明", "tok-secret"), AccountStore.Load() is { } a ? (a.Uid, a.Nickname, a.Token) : default);
+            Assert.DoesNotContain("tok-secret", File.ReadAllText(Path.Combine(McStudio, "multiplayer-account.json")));
+
+            StudioAccount.Save(new UserIdentity("2000000002", "小红", "tok-2", 2000000002));
+            Assert.Equal(new UserIdentity("2000000002", "小红", "tok-2", 2000000002), StudioAccount.Load());
+            StudioAccount.Save(new UserIdentity("2000000003", "无令牌", "", 2000000003));
+            Assert.Equal(2000000002, StudioAccount.Load()!.Uid);
+
+            StudioAccount.Clear();
+            Assert.Null(AccountStore.Load());
+            Assert.Null(StudioAccount.Load());
+        }
+        finally { AccountStore.Clear(); }
+    }
+
+    [Fact]
+    public void Studio_config_parse()
+    {
+        Assert.Equal(new StudioConfig("https://studio.example", ""), StudioConfig.Parse("{\"url\":\"https://studio.example//\",\"key\":\"k\"}"));
+        Assert.Equal(new StudioConfig("", ""), StudioConfig.Parse("{\"url\":null}"));
+        Assert.Equal(new StudioConfig("", ""), StudioConfig.Parse("{}"));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => StudioConfig.Parse("{"));
+        Assert.Throws<InvalidOperationException>(() => StudioConfig.Parse("{\"url\":3}"));
+        Assert.Equal("0000000042", new FriendEntry("x", "", 0, false, 42).DisplayName);
+        Assert.Equal("mail", new FriendEntry("mail", "", 0).Key);
+    }
+
+    static Socket Udp()
+    {
+        var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return s;
+    }
+
+    static IPEndPoint Ep(Socket s) => (IPEndPoint)s.LocalEndPoint!;
+
+    [Fact]
+    public async Task Punching_between_two_sockets_and_with_nobody()
+    {
+        using var a = Udp();
+        using var b = Udp();
+        var room = KeySchedule.RoomHash("r");
+        var key = KeySchedule.PunchKey("t");
+        var budget = TimeSpan.FromSeconds(5);
+        var ra = PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(b)], room, key, budget));
+        var rb = PunchEngine.RunAsync(new PunchOptions(b, null, [Ep(a)], room, key, budget));
+        var results = await Task.WhenAll(ra, rb);
+        Assert.All(results, r => Assert.True(r.Success));
+        Assert.Equal(Ep(b), results[0].Remote);
+        Assert.Equal(Ep(a), results[1].Remote);
+        Assert.Equal("L2", results[0].Technique);
+
+        using var lonely = Udp();
+        var fail = await PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(lonely)], room, key, TimeSpan.FromSeconds(1.5)));
+        Assert.False(fail.Success);
+        Assert.InRange(fail.Elapsed, TimeSpan.FromSeconds(1.4), TimeSpan.FromSeconds(3));
+    }
+
+    [Fact]
+    public async Task Consent_between_two_sockets()
+    {
+        using var a = Udp();
+        using var b = Udp();
+        var room = KeySchedule.RoomHash("r");
+        var key = KeySchedule.PunchKey("t");
+        var both = await Task.WhenAll(
+            Consent.VerifyAsync(a, Ep(b), room, key, rounds: 2, intervalMs: 100),
+            Consent.VerifyAsync(b, Ep(a), room, key, rounds: 2, intervalMs: 100));
+        Assert.Equal([true, true], both);
+
+        using var c = Udp();
+        using var d = Udp();
+        var foreign = await Task.WhenAll(
+            Consent.VerifyAsync(c, Ep(d), room, key, rounds: 1),
+            Consent.VerifyAsync(d, Ep(c), room, KeySchedule.PunchKey("other"), rounds: 1));
+        Assert.Equal([false, false], foreign);
+    }
+
+    internal static async Task<(TcpListener Listener, int Port)> EchoServerAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = await listener.AcceptTcpClientAsync(); } catch { return; }
+                _ = Task.Run(async () => { using (c) await c.GetStream().CopyToAsync(c.GetStream()); });
+            }
+        });
+        await Task.Yield();
+        return (listener, ((IPEndPoint)listener.LocalEndpoint).Port);
+    }
+
+    internal static async Task AssertEchoAsync(string localAddress, int size = 200_000)
+    {
+        Assert.True(Endpoint.TryParse(localAddress, out var entry));
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(entry.ToIPEndPoint());
+        var stream = tcp.GetStream();
+        var data = RandomNumberGenerator.GetBytes(size);
+        var writing = stream.WriteAsync(data).AsTask();
+        var back = new byte[size];
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await stream.ReadExactlyAsync(back, cts.Token);
+        await writing;
+        Assert.Equal(data, back);
+    }
+
+    [Fact]
+    public async Task Kcp_bridge_carries_bytes_to_the_host_game_port()
+    {
+        var (echo, port) = await EchoServerAsync();
+        using var _ = echo.Server;
+        var a = Udp();
+        var b = Udp();
+        await using var host = new KcpRunner(b, Ep(a), "ticket");
+        await using var joiner = new KcpRunner(a, Ep(b), "ticket");
+        var ended = 0;
+        joiner.Ended += () => Interlocked.Increment(ref ended);
+        host.ConnectUpstream("127.0.0.1", port);
+        var local = joiner.ListenLocal();
+        Assert.Equal(local, joiner.ListenLocal());
+
+        await AssertEchoAsync(local);
+
+        // 游戏端断开即会话结束：Ended 只触发一次。
+        await Task.Delay(300);
+        await joiner.DisposeAsync();
+        Assert.Equal(1, ended);
+        Assert.False(joiner.Alive);
+    }
+
+    [Fact]
+    public void Firewall_through_netsh_and_without_it()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var rules = Path.Combine(Directory.CreateTempSubdirectory("fw").FullName, "rules");
+        try
+        {
+            Environment.SetEnvironmentVariable("NETSH_RULES", rules);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo.Root, "stubs") + ":" + path);
+            Assert.False(Firewall.IsReady);
+            Assert.True(MultiplayerSession.EnsureFirewall());
+            Assert.True(Firewall.IsReady);
+            Assert.Contains("protocol=UDP", File.ReadAllText(rules));
+            Assert.True(Firewall.Ensure(true, true));
+            Assert.Equal(2, File.ReadAllLines(rules).Length);
+
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(rules));
+            Assert.False(Firewall.Ensure(true, false));
+            Assert.False(Firewall.IsReady);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("NETSH_RULES", null);
+        }
+    }
+
+    [Fact]
+    public async Task Room_assembler_adapter()
+    {
+        var adapter = new RoomAssemblerAdapter();
+        Assert.Equal(25565, await adapter.EnsureHostServerAsync(default));
+        Assert.Null(await adapter.PrepareJoinerAsync("AB12", default));
+        adapter.StartHostServer = _ => Task.FromResult<int?>(30000);
+        adapter.PrepareJoinerClient = (code, _) => Task.FromResult<string?>("127.0.0.1:3456#" + code);
+        Assert.Equal(30000, await adapter.EnsureHostServerAsync(default));
+        Assert.Equal("127.0.0.1:3456#AB12", await adapter.PrepareJoinerAsync("AB12", default));
+        foreach (var bad in new int?[] { null, 0, -1 })
+        {
+            adapter.StartHostServer = _ => Task.FromResult(bad);
+            var ex = await Assert.ThrowsAsync<MultiplayerException>(() => adapter.EnsureHostServerAsync(default));
+            Assert.Equal("assembler", ex.Stage);
+        }
+    }
+}
