@@ -108,6 +108,7 @@ public class SdkTests
         Assert.False(StunClient.TryParse(StunAnswer(tid, v4).AsSpan(0, 24), tid, out _));
         var request = StunClient.BuildRequest(tid, true, true);
         Assert.Equal(0x06, request[27] | request[26]);
+        Assert.Equal(request.Length - 20, BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(2)));
 
         Assert.True(Endpoint.TryParse(" 10.0.0.1:25565 ", out var e4));
         Assert.Equal("10.0.0.1:25565", e4.ToString());

@@ -47,7 +47,7 @@ public static class StunClient
         // 20-byte header plus one 8-byte CHANGE-REQUEST attribute.
         var msg = new byte[28];
         BinaryPrimitives.WriteUInt16BigEndian(msg, BindingRequest);
-        BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), 4); // 长度
+        BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), 8); // 长度：属性头 4 + 值 4
         BinaryPrimitives.WriteUInt32BigEndian(msg.AsSpan(4), MagicCookie);
         // transactionId must hold at least 12 bytes or this throws.
         transactionId.AsSpan(0, 12).CopyTo(msg.AsSpan(8));
