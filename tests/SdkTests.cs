@@ -367,6 +367,29 @@ public class SdkTests
     }
 
     [Fact]
+    public async Task Upnp_maps_the_port_on_the_router_and_removes_it()
+    {
+        // SSDP 组播只能发在只有回环网卡的网络命名空间里（.ci/run 那样）。
+        Assert.All(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces(),
+            n => Assert.Equal(System.Net.NetworkInformation.NetworkInterfaceType.Loopback, n.NetworkInterfaceType));
+        await using (var router = new LORVARA.Stubs.UpnpRouter(IPAddress.Parse("127.0.0.9")).Start())
+        {
+            await using var mapper = new UpnpMapper();
+            Assert.True(await mapper.TryMapAsync(40000, TimeSpan.FromSeconds(3), default));
+            Assert.Equal((IPAddress.Parse("127.0.0.9"), true), (mapper.ExternalAddress, mapper.Mapped));
+            Assert.Equal(("127.0.0.1", 40000), router.Mappings[("UDP", 40000)]);
+            await mapper.DisposeAsync();
+            Assert.Empty(router.Mappings);
+        }
+
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        await using var alone = new UpnpMapper();
+        Assert.False(await alone.TryMapAsync(40001, TimeSpan.FromSeconds(1), default));
+        Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(3));
+        Assert.False(alone.Mapped);
+    }
+
+    [Fact]
     public async Task Room_assembler_adapter()
     {
         var adapter = new RoomAssemblerAdapter();
