@@ -212,6 +212,9 @@ public class EndToEndTests
         var room = await host.HostStartAsync(port);
         Assert.True(host.IsHosting);
         var hostLinked = Next<LinkOutcome>(h => host.PeerConnected += (_, o) => h(o));
+        using var router = new SignalRouter(host.Signal!);
+        var routedPeer = Next<PeerJoined>(h => router.PeerJoined += h);
+        var routedCandidate = Next<Candidate>(h => router.Candidate += h);
 
         var link = await joiner.JoinAsync(room.Code.ToLowerInvariant(), 0);
         Assert.Equal(RouteKind.Direct, link.Route);
@@ -219,6 +222,8 @@ public class EndToEndTests
         await SdkTests.AssertEchoAsync(link.LocalAddress);
         Assert.Equal(RouteKind.Direct, (await hostLinked).Route);
         Assert.Equal(100, joiner.Progress.Value);
+        Assert.Equal(joiner.Uid, (await routedPeer).Uid);
+        Assert.Equal(joiner.Uid, (await routedCandidate).Uid);
 
         // NAT 经 coturn 探测并缓存；两端的打洞成功都已上报。
         Assert.NotEqual(NatType.Unknown, link.Nat.Type);
@@ -230,6 +235,9 @@ public class EndToEndTests
         await joiner.LeaveAsync();
         Assert.Equal(joiner.Uid, await left);
         Assert.Null(joiner.Room);
+        // 链路已释放：本机入口不再接受连接。
+        Endpoint.TryParse(link.LocalAddress, out var entry);
+        await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().ConnectAsync(entry.ToIPEndPoint()));
 
         await joiner.JoinAsync(room.Code, 0);
         var closed = Next<string>(h => joiner.RoomClosed += (_, reason) => h(reason));

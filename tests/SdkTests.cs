@@ -10,6 +10,7 @@ using LORVARA.Multiplayer.Integration;
 using LORVARA.Multiplayer.P2P;
 using LORVARA.Multiplayer.Pipeline;
 using LORVARA.Multiplayer.Platform;
+using LORVARA.Multiplayer.Relay;
 using Xunit;
 
 namespace LORVARA.Tests;
@@ -221,8 +222,12 @@ public class SdkTests
     }
 
     [Fact]
-    public void Studio_config_parse()
+    public void Studio_config_load_and_parse()
     {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "{\"url\":\"https://studio.example/\"}");
+        Assert.Equal("https://studio.example", StudioConfig.Load(file).BaseUrl);
+        File.Delete(file);
         Assert.Equal(new StudioConfig("https://studio.example", ""), StudioConfig.Parse("{\"url\":\"https://studio.example//\",\"key\":\"k\"}"));
         Assert.Equal(new StudioConfig("", ""), StudioConfig.Parse("{\"url\":null}"));
         Assert.Equal(new StudioConfig("", ""), StudioConfig.Parse("{}"));
@@ -387,6 +392,55 @@ public class SdkTests
         Assert.False(await alone.TryMapAsync(40001, TimeSpan.FromSeconds(1), default));
         Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(3));
         Assert.False(alone.Mapped);
+    }
+
+    [Fact]
+    public async Task Waiting_room_retries_after_45_seconds_then_goes_direct()
+    {
+        var steps = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var released = new TaskCompletionSource();
+        var ep = new IPEndPoint(IPAddress.Loopback, 40002);
+        await using var waiting = new RelayWaitingRoom(
+            _ => { steps.Enqueue("retry"); return Task.FromResult(new PunchResult(true, ep, "L2", 2, TimeSpan.Zero)); },
+            () => { steps.Enqueue("direct"); return Task.CompletedTask; },
+            () => { steps.Enqueue("release"); released.SetResult(); return Task.CompletedTask; });
+        waiting.Start();
+        waiting.Start();
+        await Task.Delay(TimeSpan.FromSeconds(40));
+        Assert.Empty(steps);
+        await released.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(["retry", "direct", "release"], steps);
+        Assert.Equal((true, ep), (waiting.DirectAvailable, waiting.DirectEndpoint));
+
+        // 释放时在等待中的循环立即结束，不再重试。
+        var idle = new RelayWaitingRoom(_ => throw new InvalidOperationException());
+        idle.Start();
+        await idle.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(2));
+        Assert.False(idle.DirectAvailable);
+    }
+
+    [Fact]
+    public void Log_keeps_recent_lines_and_survives_a_bad_listener()
+    {
+        var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        Action<string> listener = seen.Enqueue;
+        Action<string> bad = _ => throw new InvalidOperationException();
+        Log.Line += listener;
+        Log.Line += bad;
+        try
+        {
+            for (var i = 0; i < 450; i++) Log.Write("测试行 " + i);
+        }
+        finally
+        {
+            Log.Line -= listener;
+            Log.Line -= bad;
+        }
+        Assert.Equal(450, seen.Count(l => l.Contains(" 测试行 ")));
+        var snapshot = Log.Snapshot();
+        Assert.InRange(snapshot.Count, 1, 400);
+        Assert.EndsWith(" 测试行 449", snapshot.Last(l => l.Contains(" 测试行 ")));
+        Assert.DoesNotContain(snapshot, l => l.EndsWith(" 测试行 0"));
     }
 
     [Fact]

@@ -200,7 +200,8 @@ public sealed class KcpConversation : IDisposable
             try { await Task.Delay(interval, _life.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
             var now = _clock.ElapsedMilliseconds;
-            foreach (var (_, segment) in _unacked.OrderBy(p => p.Key))
+            // ToArray 是原子快照；直接对字典排序会在并发确认时读到空槽。
+            foreach (var (_, segment) in _unacked.ToArray().OrderBy(p => p.Key))
             {
                 if (now - segment.SentAt < interval) continue;
                 segment.SentAt = now;
