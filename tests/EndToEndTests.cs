@@ -19,6 +19,7 @@ public sealed class ServerFixture : IDisposable
 
     public ServerFixture()
     {
+        Repo.RequireLoopbackOnly();
         var config = Path.Combine(AppContext.BaseDirectory, "mcstudio", "multiplayer.json");
         if (File.Exists(config)) File.Delete(config);
         var bin = Path.GetRelativePath(Path.Combine(Repo.Root, "tests"), AppContext.BaseDirectory);

@@ -374,9 +374,7 @@ public class SdkTests
     [Fact]
     public async Task Upnp_maps_the_port_on_the_router_and_removes_it()
     {
-        // SSDP 组播只能发在只有回环网卡的网络命名空间里（.ci/run 那样）。
-        Assert.All(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces(),
-            n => Assert.Equal(System.Net.NetworkInformation.NetworkInterfaceType.Loopback, n.NetworkInterfaceType));
+        Repo.RequireLoopbackOnly();
         await using (var router = new LORVARA.Stubs.UpnpRouter(IPAddress.Parse("127.0.0.9")).Start())
         {
             await using var mapper = new UpnpMapper();
