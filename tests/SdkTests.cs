@@ -246,16 +246,17 @@ public class SdkTests
 
     static IPEndPoint Ep(Socket s) => (IPEndPoint)s.LocalEndPoint!;
 
+    static readonly byte[] Room = KeySchedule.RoomHash("r");
+    static readonly byte[] Key = KeySchedule.PunchKey("t");
+
     [Fact]
     public async Task Punching_between_two_sockets_and_with_nobody()
     {
         using var a = Udp();
         using var b = Udp();
-        var room = KeySchedule.RoomHash("r");
-        var key = KeySchedule.PunchKey("t");
         var budget = TimeSpan.FromSeconds(5);
-        var ra = PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(b)], room, key, budget));
-        var rb = PunchEngine.RunAsync(new PunchOptions(b, null, [Ep(a)], room, key, budget));
+        var ra = PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(b)], Room, Key, budget));
+        var rb = PunchEngine.RunAsync(new PunchOptions(b, null, [Ep(a)], Room, Key, budget));
         var results = await Task.WhenAll(ra, rb);
         Assert.All(results, r => Assert.True(r.Success));
         Assert.Equal(Ep(b), results[0].Remote);
@@ -263,7 +264,7 @@ public class SdkTests
         Assert.Equal("L2", results[0].Technique);
 
         using var lonely = Udp();
-        var fail = await PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(lonely)], room, key, TimeSpan.FromSeconds(1.5)));
+        var fail = await PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(lonely)], Room, Key, TimeSpan.FromSeconds(1.5)));
         Assert.False(fail.Success);
         Assert.InRange(fail.Elapsed, TimeSpan.FromSeconds(1.4), TimeSpan.FromSeconds(3));
     }
@@ -273,18 +274,16 @@ public class SdkTests
     {
         using var a = Udp();
         using var b = Udp();
-        var room = KeySchedule.RoomHash("r");
-        var key = KeySchedule.PunchKey("t");
         var both = await Task.WhenAll(
-            Consent.VerifyAsync(a, Ep(b), room, key, rounds: 2, intervalMs: 100),
-            Consent.VerifyAsync(b, Ep(a), room, key, rounds: 2, intervalMs: 100));
+            Consent.VerifyAsync(a, Ep(b), Room, Key, rounds: 2, intervalMs: 100),
+            Consent.VerifyAsync(b, Ep(a), Room, Key, rounds: 2, intervalMs: 100));
         Assert.Equal([true, true], both);
 
         using var c = Udp();
         using var d = Udp();
         var foreign = await Task.WhenAll(
-            Consent.VerifyAsync(c, Ep(d), room, key, rounds: 1),
-            Consent.VerifyAsync(d, Ep(c), room, KeySchedule.PunchKey("other"), rounds: 1));
+            Consent.VerifyAsync(c, Ep(d), Room, Key, rounds: 1),
+            Consent.VerifyAsync(d, Ep(c), Room, KeySchedule.PunchKey("other"), rounds: 1));
         Assert.Equal([false, false], foreign);
     }
 
