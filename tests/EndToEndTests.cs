@@ -236,11 +236,13 @@ public class EndToEndTests
         await joiner.LeaveAsync();
         Assert.Equal(joiner.Uid, await left);
         Assert.Null(joiner.Room);
+        Assert.Equal(0, joiner.Progress.Value);
         // 链路已释放：本机入口不再接受连接。
         Endpoint.TryParse(link.LocalAddress, out var entry);
         await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().ConnectAsync(entry.ToIPEndPoint()));
 
         await joiner.JoinAsync(room.Code, 0);
+        Assert.Equal(100, joiner.Progress.Value);
         var closed = Next<string>(h => joiner.RoomClosed += (_, reason) => h(reason));
         await host.LeaveAsync();
         Assert.Equal("房主已离开，房间已解散", await closed);

@@ -17,9 +17,9 @@ public sealed class ProgressModel
         int v;
         lock (_gate)
         {
-            // Lower reports are dropped, so progress never moves back; a report at the same value
-            // still fires Changed with its new text.
-            if (percent < _value) return;
+            // A report of 0 starts a new run; other lower reports are dropped, so progress never
+            // moves back within a run, and a report at the same value still fires Changed with its new text.
+            if (percent < _value && percent != 0) return;
             _value = Math.Min(100, percent);
             v = _value;
         }
