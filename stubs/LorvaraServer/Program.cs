@@ -59,10 +59,11 @@ static string Str(JsonElement e, string name) =>
 static long Long(JsonElement e, string name) =>
     e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(name, out var v) ? 0
     : v.ValueKind == JsonValueKind.Number ? v.GetInt64() : long.TryParse(v.GetString(), out var n) ? n : 0;
+static string Bearer(HttpContext c) =>
+    c.Request.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h[7..] : "";
 Account? Caller(HttpContext c)
 {
-    var h = c.Request.Headers.Authorization.ToString();
-    lock (state) return h.StartsWith("Bearer ") && state.Tokens.TryGetValue(h[7..], out var uid) ? state.Accounts[uid] : null;
+    lock (state) return state.Tokens.TryGetValue(Bearer(c), out var uid) ? state.Accounts[uid] : null;
 }
 object Login(Account a) => new { uid = a.Uid, nickname = a.Nickname, token = state.NewToken(a.Uid) };
 
@@ -76,7 +77,7 @@ app.MapPost("/api/login", async (HttpContext c) =>
 });
 app.MapPost("/api/logout", (HttpContext c) =>
 {
-    lock (state) state.Tokens.Remove(c.Request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+    lock (state) state.Tokens.Remove(Bearer(c));
     return Results.Json(new { });
 });
 app.MapGet("/api/me", (HttpContext c) =>
@@ -89,7 +90,7 @@ app.MapPost("/api/account/password", async (HttpContext c) =>
     {
         if (a.Password != Str(b, "password")) return Err(401, "bad_credential", "原密码错误");
         a.Password = Str(b, "new_password");
-        state.Tokens.Remove(c.Request.Headers.Authorization.ToString()[7..]);
+        state.Tokens.Remove(Bearer(c));
         return Results.Json(new { token = state.NewToken(a.Uid) });
     }
 });

@@ -78,17 +78,16 @@ public sealed class NatDevice
 
     internal static async Task<NatDevice?> FromDescriptionAsync(Uri location, string[] services, CancellationToken ct)
     {
+        static string? Child(XElement e, string name) => e.Elements().FirstOrDefault(c => c.Name.LocalName == name)?.Value.Trim();
         var xml = XDocument.Parse(await Http.GetStringAsync(location, ct).ConfigureAwait(false));
-        var service = xml.Descendants().Where(e => e.Name.LocalName == "service")
-            .FirstOrDefault(e => services.Contains(e.Elements().FirstOrDefault(c => c.Name.LocalName == "serviceType")?.Value.Trim()));
-        var control = service?.Elements().FirstOrDefault(c => c.Name.LocalName == "controlURL")?.Value.Trim();
+        var (service, type) = xml.Descendants().Where(e => e.Name.LocalName == "service")
+            .Select(e => (e, Child(e, "serviceType"))).FirstOrDefault(s => services.Contains(s.Item2));
+        var control = service == null ? null : Child(service, "controlURL");
         if (service == null || string.IsNullOrEmpty(control)) return null;
         // 本机朝向设备的地址：UDP connect 只选路由，不发包。
         using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         probe.Connect(location.Host, location.Port);
-        return new NatDevice(new Uri(location, control),
-            service.Elements().First(c => c.Name.LocalName == "serviceType").Value.Trim(),
-            ((IPEndPoint)probe.LocalEndPoint!).Address);
+        return new NatDevice(new Uri(location, control), type!, ((IPEndPoint)probe.LocalEndPoint!).Address);
     }
 
     public async Task<IPAddress> GetExternalIPAsync()
