@@ -158,6 +158,7 @@ public class EndToEndTests
         await using var a = await Login(1);
         await using var b = await Login(2);
         var (ta, tb) = (a.Account!.Token, b.Account!.Token);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => a.Api.FriendRequestAsync(ta, b.Uid, new CancellationToken(true)));
         await a.Api.FriendRequestAsync(ta, b.Uid);
         Assert.Equal([a.Uid], (await b.FriendsAsync()).Incoming.Select(f => f.Uid));
         Assert.Equal([b.Uid], (await a.FriendsAsync()).Outgoing.Select(f => f.Uid));
@@ -241,12 +242,23 @@ public class EndToEndTests
         Endpoint.TryParse(link.LocalAddress, out var entry);
         await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().ConnectAsync(entry.ToIPEndPoint()));
 
-        await joiner.JoinAsync(room.Code, 0);
+        // 对称型 NAT 经 UPnP 映射后直连：映射在直连期间保留，链路释放时才删除。
+        NatCache.Save(NatCache.Signature(), new NatProfile(NatType.Symmetric, null, false, false, false));
+        await using var upnp = new LORVARA.Stubs.UpnpRouter(System.Net.IPAddress.Parse("127.0.0.9")).Start();
+        hostLinked = Next<LinkOutcome>(h => host.PeerConnected += (_, o) => h(o));
+        var mapped = await joiner.JoinAsync(room.Code, 0);
         Assert.Equal(100, joiner.Progress.Value);
+        Assert.Equal((RouteKind.Direct, true), (mapped.Route, mapped.Nat.Upnp));
+        Assert.Equal(RouteKind.Direct, (await hostLinked).Route);
+        Assert.Equal(2, upnp.Mappings.Count);
         var closed = Next<string>(h => joiner.RoomClosed += (_, reason) => h(reason));
         await host.LeaveAsync();
         Assert.Equal("房主已离开，房间已解散", await closed);
         Assert.False(joiner.Room!.State.InRoom);
+        await Until(() => Task.FromResult(upnp.Mappings.Count == 1), "房主的映射已删除");
+        await joiner.LeaveAsync();
+        await Until(() => Task.FromResult(upnp.Mappings.Count == 0), "加入方的映射已删除");
+        NatCache.Invalidate();
     }
 
     [Fact]

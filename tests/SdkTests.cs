@@ -74,17 +74,27 @@ public class SdkTests
         Assert.False(PacketCodec.IsHeartbeatAck("PAX"u8));
     }
 
-    static byte[] StunAnswer(byte[] tid, IPEndPoint mapped)
+    static byte[] StunAnswer(byte[] tid, IPEndPoint mapped, IPEndPoint? origin = null)
     {
         var v6 = mapped.AddressFamily == AddressFamily.InterNetworkV6;
-        var attr = new byte[4 + (v6 ? 20 : 8)];
+        var attr = new byte[4 + (v6 ? 20 : 8) + (origin is null ? 0 : 12)];
         BinaryPrimitives.WriteUInt16BigEndian(attr, 0x0020);
-        BinaryPrimitives.WriteUInt16BigEndian(attr.AsSpan(2), (ushort)(attr.Length - 4));
+        BinaryPrimitives.WriteUInt16BigEndian(attr.AsSpan(2), (ushort)(v6 ? 20 : 8));
         attr[5] = (byte)(v6 ? 2 : 1);
         BinaryPrimitives.WriteUInt16BigEndian(attr.AsSpan(6), (ushort)(mapped.Port ^ 0x2112));
         var mask = new byte[] { 0x21, 0x12, 0xA4, 0x42 }.Concat(tid).ToArray();
         var addr = mapped.Address.GetAddressBytes();
         for (var i = 0; i < addr.Length; i++) attr[8 + i] = (byte)(addr[i] ^ mask[i]);
+        if (origin is not null)
+        {
+            // RESPONSE-ORIGIN（IPv4，不异或）：回应实际从哪个地址发出。
+            var at = attr.AsSpan(attr.Length - 12);
+            BinaryPrimitives.WriteUInt16BigEndian(at, 0x802B);
+            BinaryPrimitives.WriteUInt16BigEndian(at[2..], 8);
+            at[5] = 1;
+            BinaryPrimitives.WriteUInt16BigEndian(at[6..], (ushort)origin.Port);
+            origin.Address.GetAddressBytes().CopyTo(at[8..]);
+        }
         var msg = new byte[20 + attr.Length];
         BinaryPrimitives.WriteUInt16BigEndian(msg, 0x0101);
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), (ushort)attr.Length);
@@ -108,7 +118,7 @@ public class SdkTests
         Assert.False(StunClient.TryParse(StunAnswer(tid, v4), RandomNumberGenerator.GetBytes(12), out _));
         Assert.False(StunClient.TryParse(StunAnswer(tid, v4).AsSpan(0, 24), tid, out _));
         var request = StunClient.BuildRequest(tid, true, true);
-        Assert.Equal(0x06, request[27] | request[26]);
+        Assert.Equal(new byte[] { 0, 0, 0, 0x06 }, request[24..]);
         Assert.Equal(request.Length - 20, BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(2)));
 
         Assert.True(Endpoint.TryParse(" 10.0.0.1:25565 ", out var e4));
@@ -117,6 +127,46 @@ public class SdkTests
         Assert.Equal("[::1]:25565", e6.ToString());
         foreach (var bad in new[] { null, "", "10.0.0.1", "10.0.0.1:0", "10.0.0.1:65536", "host:80", ":80" })
             Assert.False(Endpoint.TryParse(bad, out _), bad);
+    }
+
+    /// <summary>
+    /// 回环上的 STUN 服务器：按 CHANGE-REQUEST 从另一端口或另一 IP（127.0.0.2）回应。honour=false 时不理会改变请求，
+    /// 一律从原地址回应；dropOtherIp 模拟只放行联系过的 IP 的 NAT（受限锥形），改 IP 的回应到不了。
+    /// </summary>
+    static Socket FakeStun(bool honour, bool dropOtherIp)
+    {
+        var main = Udp();
+        var otherPort = Udp();
+        var otherIp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        otherIp.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+        _ = Task.Run(async () =>
+        {
+            var buf = new byte[512];
+            while (true)
+            {
+                SocketReceiveFromResult got;
+                try { got = await main.ReceiveFromAsync(buf, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0)); }
+                catch { otherPort.Dispose(); otherIp.Dispose(); return; }
+                var flags = honour ? buf[27] : 0;
+                if ((flags & 4) != 0 && dropOtherIp) continue;
+                var from = (flags & 4) != 0 ? otherIp : (flags & 2) != 0 ? otherPort : main;
+                var client = (IPEndPoint)got.RemoteEndPoint;
+                await from.SendToAsync(StunAnswer(buf[8..20], client, Ep(from)), SocketFlags.None, client);
+            }
+        });
+        return main;
+    }
+
+    [Fact]
+    public async Task Nat_filtering_from_change_requests()
+    {
+        foreach (var (honour, dropOtherIp, expected) in new[] {
+            (true, false, NatType.FullCone), (true, true, NatType.Restricted), (false, false, NatType.PortRestricted) })
+        {
+            using var server = FakeStun(honour, dropOtherIp);
+            var nat = await StunClient.DetectAsync([Ep(server).ToString()], TimeSpan.FromMilliseconds(800), default);
+            Assert.Equal(expected, nat.Type);
+        }
     }
 
     [Fact]
@@ -265,10 +315,34 @@ public class SdkTests
         Assert.Equal(Ep(a), results[1].Remote);
         Assert.Equal("L2", results[0].Technique);
 
+        // 没人真正应答：上一次会话里同一房间密钥的旧 ACK（回显的不是本次 nonce）不算确认。
         using var lonely = Udp();
-        var fail = await PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(lonely)], Room, Key, TimeSpan.FromSeconds(1.5)));
+        var lonelyRun = PunchEngine.RunAsync(new PunchOptions(a, null, [Ep(lonely)], Room, Key, TimeSpan.FromSeconds(1.5)));
+        await Task.Delay(200);
+        lonely.SendTo(PacketCodec.BuildPunch(Room, 2, RandomNumberGenerator.GetBytes(8), Key), Ep(a));
+        var fail = await lonelyRun;
         Assert.False(fail.Success);
         Assert.InRange(fail.Elapsed, TimeSpan.FromSeconds(1.4), TimeSpan.FromSeconds(3));
+
+        // 双栈：v6 上先到的几个无关包不能让 v4 上随后的确认被丢掉。
+        using var c = Udp();
+        using var peer4 = Udp();
+        using var v6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
+        v6.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 0));
+        using var peer6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
+        peer6.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 0));
+        var dual = PunchEngine.RunAsync(new PunchOptions(c, v6, [Ep(peer4), Ep(peer6)], Room, Key, TimeSpan.FromSeconds(3)));
+        var probe = new byte[64];
+        Assert.Equal(PacketCodec.PunchSize, peer4.Receive(probe));
+        for (var i = 0; i < 3; i++)
+        {
+            peer6.SendTo(new byte[] { 1, 2, 3 }, Ep(v6));
+            await Task.Delay(50);
+        }
+        peer4.SendTo(PacketCodec.BuildPunch(Room, 2, probe[3..11], Key), Ep(c));
+        var hit = await dual;
+        Assert.True(hit.Success);
+        Assert.Equal(Ep(peer4), hit.Remote);
     }
 
     [Fact]

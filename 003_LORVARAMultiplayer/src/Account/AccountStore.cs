@@ -105,7 +105,8 @@ public static class AccountStore
     }
 
     /// <summary>
-    /// Errors such as a locked file are swallowed, so the token file may survive a Clear.
+    /// Errors such as a locked file are logged and rethrown, so the caller knows the token file
+    /// survived.
     /// </summary>
     public static void Clear()
     {
@@ -114,8 +115,10 @@ public static class AccountStore
             var path = FilePath;
             if (File.Exists(path)) File.Delete(path);
         }
-        catch
+        catch (Exception ex)
         {
+            Log.Write($"清除登录态失败：{ex.Message}");
+            throw;
         }
     }
 }

@@ -323,6 +323,7 @@ public sealed class MultiplayerSession : IAsyncDisposable
                 }
                 catch (OperationCanceledException)
                 {
+                    try { await current.DisposeAsync().ConfigureAwait(false); } catch { /* 忽略 */ }
                     return;
                 }
                 catch (Exception ex)
@@ -485,6 +486,9 @@ public sealed class MultiplayerSession : IAsyncDisposable
             try { await Signal.DisposeAsync().ConfigureAwait(false); } catch { /* 忽略 */ }
             Signal = null;
         }
+        // The room controller still attached to the old signal goes with it.
+        Room?.Dispose();
+        Room = null;
 
         // 登录持久化：冷启动 / 重连时账号可能还没恢复，先补一次恢复
         if (Account is null)
@@ -493,7 +497,12 @@ public sealed class MultiplayerSession : IAsyncDisposable
         }
         var token = RequireToken();
         var signal = new SignalClient(_config);
-        await signal.ConnectAsync(token, TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
+        try { await signal.ConnectAsync(token, TimeSpan.FromSeconds(10), ct).ConfigureAwait(false); }
+        catch
+        {
+            try { await signal.DisposeAsync().ConfigureAwait(false); } catch { /* 忽略 */ }
+            throw;
+        }
         var room = new RoomController(signal);
         room.Attach();
         room.PeerJoined += OnPeerJoined;

@@ -174,13 +174,13 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>
-    /// Awaits a request whose body is not needed and disposes the parsed document. On failure it
-    /// rethrows the underlying exception rather than an AggregateException.
+    /// Awaits a request whose body is not needed and disposes the parsed document. On failure or
+    /// cancellation it rethrows the underlying exception rather than an AggregateException.
     /// </summary>
     private Task Ignore(Task<JsonDocument> task) => task.ContinueWith(t =>
     {
         if (t.IsFaulted) throw t.Exception!.GetBaseException();
-        t.Result.Dispose();
+        t.GetAwaiter().GetResult().Dispose();
     }, TaskScheduler.Default);
 
     private Task<JsonDocument> GetAsync(string path, string? bearer, CancellationToken ct) =>

@@ -8,8 +8,9 @@ namespace LORVARA.Multiplayer.P2P;
 public static class Consent
 {
     /// <summary>
-    /// Succeeds only if every round gets a type-2 reply from remote within four sends spaced 500 ms
-    /// apart; a socket error ends the check as failed.
+    /// Succeeds only if every round gets a type-2 reply from remote echoing that round's nonce within
+    /// four sends spaced 500 ms apart (a stale reply adds a send); a socket error or cancellation
+    /// ends the check as failed.
     /// </summary>
     public static async Task<bool> VerifyAsync(Socket socket, IPEndPoint remote, byte[] roomHash8, byte[] punchKey32, int rounds = 3, int intervalMs = 5000, CancellationToken ct = default)
     {
@@ -41,7 +42,9 @@ public static class Consent
                     if (!from.Equals(remote)) continue;
 
                     byte type = PacketCodec.VerifyPunch(buffer.AsSpan(0, result.ReceivedBytes), roomHash8, punchKey32);
-                    if (type == 2) { acknowledged = true; continue; }
+                    // Only a reply echoing this round's nonce counts. A late one from an earlier
+                    // round neither counts nor uses up the attempt.
+                    if (type == 2) { if (buffer.AsSpan(3, 8).SequenceEqual(p)) acknowledged = true; else attempt--; continue; }
                     if (type == 1)
                     {
                         // Answers the peer's own probe by echoing bytes 3..10 back as type 2, so
@@ -51,7 +54,7 @@ public static class Consent
                         catch (SocketException) { }
                     }
                 }
-                catch (OperationCanceledException) { }
+                catch (OperationCanceledException) { if (ct.IsCancellationRequested) return false; }
                 catch (SocketException) { return false; }
             }
 

@@ -194,7 +194,7 @@ public sealed class KcpRunner : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
-        try { _life.Cancel(); } catch { }
+        EndSession();
         try { _listener?.Stop(); } catch { }
         // Listener and transport are stopped before the socket they use.
         try { ((IDisposable?)_transport)?.Dispose(); } catch { }

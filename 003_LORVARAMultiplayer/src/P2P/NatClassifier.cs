@@ -55,8 +55,9 @@ public static class StunClient
         BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(22), 4);
         msg[24] = 0;
         msg[25] = 0;
-        msg[26] = (byte)(changeIp ? 0x04 : 0x00);
-        msg[27] = (byte)(changePort ? 0x02 : 0x00);
+        msg[26] = 0;
+        // Both flags sit in the value's last byte: 0x04 change IP, 0x02 change port.
+        msg[27] = (byte)((changeIp ? 0x04 : 0x00) | (changePort ? 0x02 : 0x00));
         return msg;
     }
 
@@ -212,14 +213,18 @@ public static class StunClient
         // If no second server with a different IP answers, mapping is treated as independent and
         // the result cannot be Symmetric.
         var mappingIndependent = t2 == null || t2.Mapped.Equals(primary.Mapped);
-        // The primary server is asked to reply from another port; any reply getting through means
-        // filtering lets in traffic from a port never contacted.
-        var t3 = await QueryAsync(socket, primaryServer, changeIp: false, changePort: true, timeout, ct).ConfigureAwait(false);
-        var filteringIndependent = t3 != null;
-        // Only Symmetric, FullCone or PortRestricted come out of here; Restricted is never
-        // produced.
+        // The primary server is asked to reply from its other IP and port; a reply that really comes
+        // from another IP means filtering lets in any endpoint. Failing that, a reply from another
+        // port of the same IP means filtering is by address only. A server that ignores
+        // CHANGE-REQUEST answers from its usual origin, which counts as no reply.
+        var t3 = await QueryAsync(socket, primaryServer, changeIp: true, changePort: true, timeout, ct).ConfigureAwait(false);
+        var filteringIndependent = t3 != null && !t3.Origin.Address.Equals(primary.Origin.Address);
+        var t4 = filteringIndependent ? null
+            : await QueryAsync(socket, primaryServer, changeIp: false, changePort: true, timeout, ct).ConfigureAwait(false);
+        var addressFiltering = t4 != null && t4.Origin.Port != primary.Origin.Port;
         var type = !mappingIndependent ? NatType.Symmetric
                  : filteringIndependent ? NatType.FullCone
+                 : addressFiltering ? NatType.Restricted
                  : NatType.PortRestricted;
         // UPnP is never probed here, so Upnp is always false.
         return new NatProfile(type, primary.Mapped, mappingIndependent, filteringIndependent, false);

@@ -162,9 +162,11 @@ public static class PunchEngine
                         var first = await Task.WhenAny(t4, t6).ConfigureAwait(false);
                         isV6 = ReferenceEquals(first, t6);
                         var other = isV6 ? t4 : t6;
-                        // The losing receive is never awaited. Reading its Exception marks a fault
-                        // as observed so it does not surface as an unobserved task exception.
-                        _ = other.ContinueWith(t => { _ = t.Exception; }, TaskScheduler.Default); // 收割另一支，避免 unobserved
+                        // The losing receive is cancelled and waited for, so it neither swallows a
+                        // later datagram nor writes into its buffer during the next round. Reading
+                        // its Exception marks a fault as observed.
+                        recvCts.Cancel();
+                        await other.ContinueWith(t => { _ = t.Exception; }, TaskScheduler.Default).ConfigureAwait(false); // 收割另一支，避免 unobserved
                         res = await first.ConfigureAwait(false);
                     }
                 }
@@ -203,7 +205,8 @@ public static class PunchEngine
                     }
                     catch (SocketException) { /* 回 ACK 失败不影响本轮，继续监听 */ }
                 }
-                else if (phase == 2)
+                // 对端确认须回显本次的 nonce，旧会话里录下的 ACK 不算。
+                else if (phase == 2 && span.Slice(3, 8).SequenceEqual(nonce))
                 {
                     if (!ackFirstAt.HasValue)
                     {

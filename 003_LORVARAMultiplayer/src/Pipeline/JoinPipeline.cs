@@ -171,13 +171,20 @@ public static class JoinPipeline
                             progress.Report(85, "打洞成功，正在建立直连通道…");
                             var punchedSocket = punch.ViaSocket ?? setup.Socket;
                             var kcp = new KcpRunner(punchedSocket, remote, ctx.PeerTicket);
-                            // Marked as handed over before ListenLocal and ConnectUpstream run, so
-                            // that if either throws, the finally block still leaves the socket now
-                            // held by kcp open.
+                            // The UPnP mapping carries this direct link, so it is removed only when
+                            // the tunnel ends.
+                            if (upnp is { } mapping) kcp.Ended += () => _ = mapping.DisposeAsync().AsTask();
+                            // Marked as handed over before ListenLocal and ConnectUpstream run; if
+                            // either throws, kcp is disposed, which closes the socket it now holds.
                             handedOver = true;
                             punchSocket = punchedSocket;
-                            var localUrl = ctx.IsHost ? "" : kcp.ListenLocal();
-                            if (ctx.IsHost) kcp.ConnectUpstream("127.0.0.1", ctx.LocalMcPort);
+                            string localUrl;
+                            try
+                            {
+                                localUrl = ctx.IsHost ? "" : kcp.ListenLocal();
+                                if (ctx.IsHost) kcp.ConnectUpstream("127.0.0.1", ctx.LocalMcPort);
+                            }
+                            catch { await kcp.DisposeAsync().ConfigureAwait(false); throw; }
                             progress.Done("直连已建立");
                             Report(ctx, true, punch.Technique, punch.Level, punch.Elapsed, nat, started);
                             return new LinkOutcome(RouteKind.Direct, localUrl, punch.Technique, punch.Level, punch.Elapsed, nat, kcp, null, null);
@@ -199,6 +206,7 @@ public static class JoinPipeline
                         // early.
                         var first = await Task.WhenAny(relaySignal.Task, relayGone.Task,
                             Task.Delay(TimeSpan.FromSeconds(60), ct)).ConfigureAwait(false);
+                        ct.ThrowIfCancellationRequested();
                         if (first == relayGone.Task) throw new MultiplayerException("relay", "房间已解散，无法建立中继");
                         if (first != relaySignal.Task) throw new MultiplayerException("relay", "等待加入方中继票据超时");
                         var peer = await relaySignal.Task.ConfigureAwait(false);
@@ -265,7 +273,8 @@ public static class JoinPipeline
             {
                 try { setup.V6?.Dispose(); } catch { }
             }
-            if (upnp != null) { try { await upnp.DisposeAsync().ConfigureAwait(false); } catch { } }
+            // Once kcp holds the link, the mapping is removed when kcp's tunnel ends instead.
+            if (upnp != null && !handedOver) { try { await upnp.DisposeAsync().ConfigureAwait(false); } catch { } }
         }
     }
 

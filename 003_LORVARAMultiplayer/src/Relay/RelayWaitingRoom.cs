@@ -56,7 +56,12 @@ public sealed class RelayWaitingRoom : IAsyncDisposable
                     }
                 }
                 catch (OperationCanceledException) { break; }
-                catch (Exception ex) { Log.Write("候车室重试打洞失败：" + ex.Message); }
+                catch (Exception ex)
+                {
+                    Log.Write("候车室重试打洞失败：" + ex.Message);
+                    // A callback that fails after the punch succeeded does not bring the retries back.
+                    if (DirectAvailable) break;
+                }
             }
         });
     }
