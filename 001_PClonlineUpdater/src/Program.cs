@@ -480,7 +480,12 @@ static class Program
             var x = i < pa.Length ? pa[i] : 0; var y = i < pb.Length ? pb[i] : 0;
             if (x != y) return x.CompareTo(y);
         }
-        return string.Equals(a, b, StringComparison.OrdinalIgnoreCase) ? 0 : 1;
+        // Same numbers: "1.2" equals "1.2.0", a prerelease such as "1.2.0-rc1" ranks below its
+        // release, and two prereleases compare by their suffix.
+        static string? Pre(string v) => v.IndexOf('-') is var i and >= 0 ? v[(i + 1)..] : null;
+        var (qa, qb) = (Pre(a), Pre(b));
+        if (qa == null || qb == null) return (qa == null).CompareTo(qb == null);
+        return string.Compare(qa, qb, StringComparison.OrdinalIgnoreCase);
     }
 
     static string ResolveSafe(string root, string relative)
