@@ -137,8 +137,7 @@ public class SdkTests
     {
         var main = Udp();
         var otherPort = Udp();
-        var otherIp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        otherIp.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+        var otherIp = Udp(IPAddress.Parse("127.0.0.2"));
         _ = Task.Run(async () =>
         {
             var buf = new byte[512];
@@ -289,10 +288,11 @@ public class SdkTests
         Assert.Equal("mail", new FriendEntry("mail", "", 0).Key);
     }
 
-    static Socket Udp()
+    static Socket Udp(IPAddress? at = null)
     {
-        var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        at ??= IPAddress.Loopback;
+        var s = new Socket(at.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+        s.Bind(new IPEndPoint(at, 0));
         return s;
     }
 
@@ -327,10 +327,8 @@ public class SdkTests
         // 双栈：v6 上先到的几个无关包不能让 v4 上随后的确认被丢掉。
         using var c = Udp();
         using var peer4 = Udp();
-        using var v6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
-        v6.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 0));
-        using var peer6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
-        peer6.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 0));
+        using var v6 = Udp(IPAddress.IPv6Loopback);
+        using var peer6 = Udp(IPAddress.IPv6Loopback);
         var dual = PunchEngine.RunAsync(new PunchOptions(c, v6, [Ep(peer4), Ep(peer6)], Room, Key, TimeSpan.FromSeconds(3)));
         var probe = new byte[64];
         Assert.Equal(PacketCodec.PunchSize, peer4.Receive(probe));
